@@ -1,3 +1,4 @@
+namespace FalconMgr;
 /// <summary>
 /// Order and values matter: code elsewhere may treat these as numbers, so add new members before
 /// INVALID only with care.

@@ -556,7 +556,7 @@ namespace FalconMgr
                 AnsiConsole.MarkupLine("[blue]Generating " + directory + "\\" + c.ip + "_settings.xml.[/]");
                 FalconV3 f = new FalconV3();
 
-                f.SetInputs(c.GetUniverseCount(), c.GetProtocol(), c.GetFirstUniverse(), c.GetChannelsPerUniverse(), c.firstChannel, c.GetProtocol() == xLightsNetworks.Controller.InputProtocol.DDP ? c.IsKeepChannelNumbers() : true);
+                f.SetInputs(c.GetUniverseCount(), c.GetProtocol(), c.GetFirstUniverse(), c.GetChannelsPerUniverse(), c.firstChannel, c.GetProtocol() == InputProtocol.DDP ? c.IsKeepChannelNumbers() : true);
                 // The highest port used is rounded up to a board size: a 16-port board becomes 16,
                 // 32 or 48, and a 4-port board becomes 4 or 12. For example, 20 used ports on a
                 // 16-port board gives 32. Strings on ports at or beyond that size are dropped.
