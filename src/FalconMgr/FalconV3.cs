@@ -243,14 +243,13 @@ namespace FalconMgr
             public List<SerialOutput> so { get; set; } = new List<SerialOutput>();
 
             /// <summary>
-            /// Serial outputs are stored under vs elements, not so. Serialise writes them as so, so
-            /// a saved file does not read back its serial outputs.
+            /// Serial outputs are stored under so elements, as Serialise writes them.
             /// </summary>
             public SerialOutputs(XmlNode node)
             {
                 foreach (XmlNode child in node.ChildNodes)
                 {
-                    if (child.Name == "vs")
+                    if (child.Name == "so")
                     {
                         so.Add(new SerialOutput(child));
                     }

@@ -1089,23 +1089,22 @@ namespace FalconMgr
                 {
                     JsonObject json = new JsonObject();
 
-                    String responseJson = FalconV4.CallAPI(trace, ip, "Q", "ST", fpp);
+                    String responseJson = FalconV4.CallAPI(trace, ip, "Q", "ST", "{}", 0, 0, 0, fpp);
                     JsonNode? jsonNode = JsonNode.Parse(responseJson);
                     if (jsonNode != null && jsonNode["P"] != null && jsonNode["P"]["A"] != null)
                     {
                         // The WP value is masked before the settings are written to disk.
                         jsonNode["P"]["WP"] = "********";
                         settings = settings + "\"C\":" + jsonNode["P"].ToString();
-                        // Only the first ST query passes fpp; these later queries pass "{}" in
-                        // that slot. Their replies are also not null-checked, so a bad reply
-                        // throws and ends up at the catch below with result 2.
-                        jsonNode = JsonNode.Parse(FalconV4.CallAPI(trace, ip, "Q", "IN", "{}"));
+                        // The later replies are not null-checked, so a bad reply throws and
+                        // ends up at the catch below with result 2.
+                        jsonNode = JsonNode.Parse(FalconV4.CallAPI(trace, ip, "Q", "IN", "{}", 0, 0, 0, fpp));
                         settings = settings + ",\"I\":[" + "{\"A\":" + jsonNode["P"]["A"].ToString();
-                        jsonNode = JsonNode.Parse(FalconV4.CallAPI(trace, ip, "Q", "SC", "{}"));
+                        jsonNode = JsonNode.Parse(FalconV4.CallAPI(trace, ip, "Q", "SC", "{}", 0, 0, 0, fpp));
                         settings = settings + "}],\"SC\":[" + "{\"A\":" + jsonNode["P"]["A"].ToString();
-                        jsonNode = JsonNode.Parse(FalconV4.CallAPI(trace, ip, "Q", "SP", "{}"));
+                        jsonNode = JsonNode.Parse(FalconV4.CallAPI(trace, ip, "Q", "SP", "{}", 0, 0, 0, fpp));
                         settings = settings + "}],\"S\":[" + "{\"A\":" + jsonNode["P"]["A"].ToString();
-                        String response = FalconV4.CallAPI(trace, ip, "Q", "IP", "{}");
+                        String response = FalconV4.CallAPI(trace, ip, "Q", "IP", "{}", 0, 0, 0, fpp);
                         jsonNode = JsonNode.Parse(response);
                         if (jsonNode != null && jsonNode["P"] != null && jsonNode["P"]["A"] != null)
                         {

@@ -174,9 +174,8 @@ namespace FalconMgr
 
             foreach (V4Config.PixelStringItem psi in config.S[0].A)
             {
-                // The `r` field is passed both as the smart receiver and as the reverse flag (`r
-                // == 1`). The model count is always 1.
-                v3.AddString(psi.p, psi.r, psi.s, psi.GetProtocol(), psi.nm, psi.n, psi.sc, psi.gp, psi.z, psi.GetGamma(), psi.b, (psi.r == 1), (psi.bl == 1), psi.GetColourOrder(), psi.ns, psi.ne, 1);
+                // `r` is the smart receiver and `v` the reverse flag. The model count is always 1.
+                v3.AddString(psi.p, psi.r, psi.s, psi.GetProtocol(), psi.nm, psi.n, psi.sc, psi.gp, psi.z, psi.GetGamma(), psi.b, (psi.v == 1), (psi.bl == 1), psi.GetColourOrder(), psi.ns, psi.ne, 1);
             }
 
             return v3;
@@ -1097,7 +1096,7 @@ json += "\"HS\":\"" + settings["P"]["HS"].AsValue().GetValue<string>() + "\",\"W
                     p = port;
                     r = smartReceiver;
                     s = stringIndex;
-                    r = reverse ? 1 : 0;
+                    v = reverse ? 1 : 0;
                     u = universe;
                     sc = startChannel;
                     n = nodes;
