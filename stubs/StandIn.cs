@@ -65,7 +65,7 @@ static class StandIn
     {
         foreach (string line in File.ReadAllLines(args[0]))
         {
-            string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            string[] f = line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             if (f.Length == 2 && f[0] == "proxy")
             {
                 proxy = f[1];
@@ -236,23 +236,38 @@ static class StandIn
     }
 
     /// <summary>
-    /// An FPP discovery ping ("FPPD", version 4, type 200 to 255.255.255.255:32320) is answered by
-    /// each device that answers fpp: IP at bytes 15-18, host name at 19, version at 84, model at 125.
+    /// Answers each ping on rx that isPing accepts with reply(d) for every device that answers
+    /// this discovery.
     /// </summary>
-    static void FppDiscovery()
+    static void Answer(UdpClient rx, string discovery, Func<byte[], bool> isPing, Func<Device, byte[]> reply)
     {
-        UdpClient rx = new UdpClient(new IPEndPoint(IPAddress.Broadcast, 32320));
         UdpClient tx = new UdpClient();
         while (true)
         {
             IPEndPoint? from = null;
             byte[] ping = rx.Receive(ref from);
-            if (ping.Length < 6 || Encoding.ASCII.GetString(ping, 0, 4) != "FPPD" || ping[4] != 4 || ping[5] != 200)
+            if (!isPing(ping))
             {
                 continue;
             }
-            Console.WriteLine("FPP discovery from " + from);
-            foreach (Device d in devices.Values.Where(x => x.discovery.Contains("fpp")))
+            Console.WriteLine(discovery + " discovery from " + from);
+            foreach (Device d in devices.Values.Where(x => x.discovery.Contains(discovery)))
+            {
+                byte[] bytes = reply(d);
+                tx.Send(bytes, bytes.Length, from);
+            }
+        }
+    }
+
+    /// <summary>
+    /// An FPP discovery ping ("FPPD", version 4, type 200 to 255.255.255.255:32320) is answered
+    /// with the IP at bytes 15-18, host name at 19, version at 84, model at 125.
+    /// </summary>
+    static void FppDiscovery()
+    {
+        Answer(new UdpClient(new IPEndPoint(IPAddress.Broadcast, 32320)), "fpp",
+            ping => ping.Length > 5 && Encoding.ASCII.GetString(ping, 0, 4) == "FPPD" && ping[4] == 4 && ping[5] == 200,
+            d =>
             {
                 byte[] reply = new byte[207];
                 Put(reply, 0, "FPPD");
@@ -261,29 +276,20 @@ static class StandIn
                 Put(reply, 19, d.name);
                 Put(reply, 84, Firmware);
                 Put(reply, 125, d.model);
-                tx.Send(reply, reply.Length, from);
-            }
-        }
+                return reply;
+            });
     }
 
     /// <summary>
-    /// A ZCPP discovery ("ZCPP", type 0, to port 30005) is answered by each device that answers
-    /// zcpp: type 1 at byte 4, controller type 0x46 and the product type code at 10-11, firmware
-    /// at 12, IP at 32-35, name at 40.
+    /// A ZCPP discovery ("ZCPP", type 0, to port 30005) is answered with type 1 at byte 4,
+    /// controller type 0x46 and the product type code at 10-11, firmware at 12, IP at 32-35, name
+    /// at 40.
     /// </summary>
     static void ZcppDiscovery()
     {
-        UdpClient rx = new UdpClient(30005);
-        while (true)
-        {
-            IPEndPoint? from = null;
-            byte[] ping = rx.Receive(ref from);
-            if (ping.Length < 5 || Encoding.ASCII.GetString(ping, 0, 4) != "ZCPP" || ping[4] != 0)
-            {
-                continue;
-            }
-            Console.WriteLine("ZCPP discovery from " + from);
-            foreach (Device d in devices.Values.Where(x => x.discovery.Contains("zcpp")))
+        Answer(new UdpClient(30005), "zcpp",
+            ping => ping.Length > 4 && Encoding.ASCII.GetString(ping, 0, 4) == "ZCPP" && ping[4] == 0,
+            d =>
             {
                 byte[] reply = new byte[72];
                 Put(reply, 0, "ZCPP");
@@ -293,8 +299,7 @@ static class StandIn
                 Put(reply, 12, Firmware);
                 IPAddress.Parse(d.ip).GetAddressBytes().CopyTo(reply, 32);
                 Put(reply, 40, d.name);
-                rx.Send(reply, reply.Length, from);
-            }
-        }
+                return reply;
+            });
     }
 }
