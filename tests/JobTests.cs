@@ -199,7 +199,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void SendFile_SendsToEachControllerOfTheFile()
+    public void SendFile_SendsToEachControllerOfTheFileAndFirmwareToItsEndpoint()
     {
         string file = Write("show.fseq", new string('x', 1000));
         string controllers = Write("two.json", "{\"controllers\":[{\"ip\":\"127.0.0.3\",\"generation\":4,\"ports\":16,\"fpp\":\"\"},{\"ip\":\"127.0.0.4\",\"generation\":5,\"ports\":48,\"fpp\":\"\"}]}");
@@ -209,6 +209,13 @@ public class JobTests : IDisposable
         Assert.Equal(0, rc);
         Assert.Contains("POST http://127.0.0.3/upload.cgi file show.fseq 1000 bytes", requests);
         Assert.Contains("POST http://127.0.0.4/upload.cgi file show.fseq 1000 bytes", requests);
+
+        string firmware = Path.Combine(dir, "sr.fl3");
+        File.WriteAllBytes(firmware, new byte[] { (byte)'F', (byte)'A', (byte)'L', (byte)'C', 0xfc, 0, 0, 0, 1, 2 });
+        var (rcFirmware, _, requestsFirmware) = Run("-c", "sendfile", "-s", firmware, "-ip", "127.0.0.4");
+
+        Assert.Equal(0, rcFirmware);
+        Assert.Contains("POST http://127.0.0.4/sendsrfw.cgi file sr.fl3 10 bytes", requestsFirmware);
     }
 
     [Theory]
