@@ -18,7 +18,6 @@ class Device
 {
     public string ip = "", model = "", name = "", discovery = "";
     public int type;
-    public int mode = 0;
     // Generation 3: settings.xml and the network values config.htm shows, by the ids it shows them under.
     public string settingsXml = StandIn.SettingsXml;
     public Dictionary<string, string> net = new Dictionary<string, string>();
@@ -126,7 +125,7 @@ static class StandIn
                 }
                 else if (req.HttpMethod == "GET" && path == "/status.xml")
                 {
-                    reply = "<status><type>" + d.type + "</type><firmware>" + Firmware + "</firmware><name>" + d.name + "</name><mode>" + d.mode + "</mode></status>";
+                    reply = "<status><type>" + d.type + "</type><firmware>" + Firmware + "</firmware><name>" + d.name + "</name><mode>0</mode></status>";
                 }
                 else if (req.HttpMethod == "GET" && path == "/settings.xml")
                 {
