@@ -48,10 +48,9 @@ namespace FalconMgr
         public List<Controller> controllers { get; set; } = new List<Controller>();
 
         /// <summary>
-        /// This is a public field, not a property, so System.Text.Json leaves it out of
-        /// serialization and deserialization by default and it stays empty after loading a file.
+        /// The file-wide relay, used for each controller that has none of its own.
         /// </summary>
-        public string fpp = "";
+        public string fpp { get; set; } = "";
 
         [JsonConstructor]
         public Controllers()
