@@ -185,19 +185,20 @@ static class StandIn
     }
 
     /// <summary>
-    /// A query (T "Q") of ST gives the configuration, of a list {"A": list}. A set (T "S") of a
-    /// list stores P.A from index I on, afresh at index 0; any other set stores P's fields in the
-    /// configuration.
+    /// A query (T "Q") of ST gives the configuration, of a list {"A": [item B]}, one item a batch,
+    /// with F 1 on the last. A set (T "S") of a list stores P.A from index I on, afresh at index 0;
+    /// any other set stores P's fields in the configuration.
     /// </summary>
     static string Api(Device d, string body)
     {
         JsonObject q = JsonNode.Parse(body)!.AsObject();
         string T = (string)q["T"]!, M = (string)q["M"]!;
-        int I = (int)q["I"]!;
+        int I = (int)q["I"]!, B = (int)q["B"]!, F = 1;
         JsonNode p = new JsonObject();
         if (T == "Q")
         {
-            p = M == "ST" ? d.config.DeepClone() : new JsonObject { ["A"] = d.lists[M].DeepClone() };
+            p = M == "ST" ? d.config.DeepClone() : new JsonObject { ["A"] = new JsonArray(d.lists[M].Skip(B).Take(1).Select(i => i?.DeepClone()).ToArray()) };
+            F = M == "ST" || B + 1 >= d.lists[M].Count ? 1 : 0;
         }
         else if (d.lists.ContainsKey(M))
         {
@@ -225,7 +226,7 @@ static class StandIn
         return new JsonObject
         {
             ["T"] = T, ["M"] = M, ["B"] = q["B"]?.DeepClone(), ["E"] = q["E"]?.DeepClone(), ["I"] = q["I"]?.DeepClone(),
-            ["RB"] = 0, ["R"] = 200, ["F"] = 1, ["P"] = p
+            ["RB"] = 0, ["R"] = 200, ["F"] = F, ["P"] = p
         }.ToJsonString();
     }
 

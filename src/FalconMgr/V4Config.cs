@@ -132,7 +132,8 @@ namespace FalconMgr
         }
 
         /// <summary>
-        /// Only mode 0 is known to be DMX; every other serial mode reads back as `INVALID`.
+        /// Mode 0 is DMX and mode 1 Renard, as AddSerial and SetSerial write them; every other
+        /// serial mode reads back as `INVALID`.
         /// </summary>
         private SerialProtocol GetSerialProtocol()
         {
@@ -140,14 +141,16 @@ namespace FalconMgr
             {
                 case 0:
                     return SerialProtocol.DMX;
+                case 1:
+                    return SerialProtocol.RENARD;
             }
             return SerialProtocol.INVALID;
         }
         /// <summary>
         /// Builds an older-format configuration from this one. The input protocol `C.O` selects the
         /// input setup: 0 copies each universe entry (E1.31 or Art-Net), while 1 and 2 declare ZCPP
-        /// or DDP. Any other value adds no inputs. Strings are read only from the first
-        /// pixel-string group.
+        /// or DDP. Any other value adds no inputs. Inputs and strings are read only from the first
+        /// group of each, and a missing group adds none.
         /// </summary>
         public FalconV3 Convert()
         {
@@ -155,7 +158,7 @@ namespace FalconMgr
 
             if (config.C.O == 0) // E131
             {
-                foreach (V4Config.InputItem ii in config.I[0].A)
+                foreach (V4Config.InputItem ii in config.I.Take(1).SelectMany(i => i.A))
                 {
                     v3.SetInputs(ii.uc, ii.GetProtocol(), ii.u, ii.c, config.C.ps, true);
                 }
@@ -172,7 +175,7 @@ namespace FalconMgr
 
             v3.AddSerial(0, config.C.ssc, GetSerialProtocol());
 
-            foreach (V4Config.PixelStringItem psi in config.S[0].A)
+            foreach (V4Config.PixelStringItem psi in config.S.Take(1).SelectMany(s => s.A))
             {
                 // `r` is the smart receiver and `v` the reverse flag. The model count is always 1.
                 v3.AddString(psi.p, psi.r, psi.s, psi.GetProtocol(), psi.nm, psi.n, psi.sc, psi.gp, psi.z, psi.GetGamma(), psi.b, (psi.v == 1), (psi.bl == 1), psi.GetColourOrder(), psi.ns, psi.ne, 1);
@@ -191,9 +194,9 @@ namespace FalconMgr
         {
             JsonNode? f = null;
             int btch1 = btch;
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             // Batched replies loop here. The batch number starts at `btch` and goes up by one per
-            // round. The `P.A` array of each later reply is appended to the first reply, and the
+            // round. The `P.A` items of each later reply are appended to the first reply, and the
             // `F` field is replaced with the latest one. The loop ends when `F` is 1, or after the
             // first reply when `T` is "S". An empty reply or an `R` other than 200 throws.
             while (true)
@@ -243,13 +246,15 @@ namespace FalconMgr
                             var a = f["P"]["A"];
                             if (a != null)
                             {
-                                // The whole `P.A` array of the later reply is added as one
-                                // element, so the merged array nests arrays rather than flattening
-                                // them.
-                                a.AsArray().Add(part["P"]["A"]);
+                                // Copies, because a node that belongs to the later reply cannot
+                                // be added to the first.
+                                foreach (JsonNode? item in part["P"]["A"].AsArray())
+                                {
+                                    a.AsArray().Add(item?.DeepClone());
+                                }
                             }
                         }
-                        f["F"] = part["F"];
+                        f["F"] = part["F"]?.DeepClone();
                     }
 
                     // `RB`, `R` and `F` are read from the merged result. Because `F` is replaced
