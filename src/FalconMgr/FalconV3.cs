@@ -513,9 +513,8 @@ namespace FalconMgr
 
             public string Serialise()
             {
-                // The name is cut to 30 characters. It is not escaped, so a quote in a name breaks
-                // the saved XML.
-                return "<vs  y='" + y.Substring(0, Math.Min(y.Length, 30)) +
+                // The name is cut to 30 characters, then escaped for the quoted attribute.
+                return "<vs  y='" + System.Security.SecurityElement.Escape(y.Substring(0, Math.Min(y.Length, 30))) +
                     "' p='" + p + "' u='" + u + "' us='" + us + "' s='" + s + "' c='" + c + "' g='" + g + "' t='" + t + "' d='" + d + "' o='" + o +
                     "' n='" + n + "' z='" + z + "' b='" + b + "' bl='" + bl + "' ga='" + ga + "' sr='" + sr + "' si='" + si + "' e='" + e + "' />";
             }
@@ -847,7 +846,7 @@ namespace FalconMgr
         /// <summary>
         /// When fpp is empty the post goes straight to the controller; otherwise it goes through
         /// the proxy path. PostAsync(...).Result blocks and wraps network errors in
-        /// AggregateException. Only a non-success status returns false.
+        /// AggregateException. A network error or a non-success status returns false.
         /// </summary>
         private static bool SendData(string ip, string page, Dictionary<string, string> data, bool trace, string fpp)
         {
@@ -874,7 +873,15 @@ namespace FalconMgr
                 }
                 AnsiConsole.Markup("[blue]   Sending " + url + "[/]");
 
-                message = client.PostAsync(url, content).Result;
+                try
+                {
+                    message = client.PostAsync(url, content).Result;
+                }
+                catch (AggregateException e)
+                {
+                    AnsiConsole.MarkupLine("[red] ... failed. " + (e.InnerException ?? e).Message.EscapeMarkup() + "[/]");
+                    return false;
+                }
                 response = message.IsSuccessStatusCode;
 
                 if (response == true)
@@ -902,9 +909,9 @@ namespace FalconMgr
             }
         }
         /// <summary>
-        /// The list is padded with default outputs so that the index equals the port. Any protocol
-        /// other than DMX is stored as type 1, at speed code 0. DMX is stored as type 0 at speed
-        /// code 4.
+        /// The list is padded with default outputs so that the index equals the port. Renard is
+        /// stored as type 2 and any other protocol but DMX as type 1, both at speed code 0. DMX is
+        /// stored as type 0 at speed code 4.
         /// </summary>
         public void AddSerial(int port, int startChannel, SerialProtocol protocol)
         {
@@ -912,7 +919,7 @@ namespace FalconMgr
             {
                 settings.serialoutputs.so.Add(new SerialOutput());
             }
-            settings.serialoutputs.so[port].t = protocol != SerialProtocol.DMX ? 1 : 0;
+            settings.serialoutputs.so[port].t = protocol == SerialProtocol.RENARD ? 2 : protocol != SerialProtocol.DMX ? 1 : 0;
             settings.serialoutputs.so[port].b = protocol == SerialProtocol.DMX ? 4 : 0;
             settings.serialoutputs.so[port].u = settings.universes.Universe(startChannel);
             settings.serialoutputs.so[port].s = settings.universes.StartChannel(startChannel);
@@ -937,10 +944,9 @@ namespace FalconMgr
         public void AddString(int port, int smartReceiver, int stringIndex, PixelProtocol protocol, string name, int nodes, int startChannel, int group, int zigZag, float gamma,
             int brightness, bool reverse, bool blank, ColourOrder colourOrder, int startNulls, int endNulls, int modelCount)
         {
-            // Universe() yields the 1-based position of the matching entry, not its u value;
-            // adding 1 makes the stored universe a 1-based offset into the merged input range.
-            // Example: with 512-channel inputs, startChannel 600 gives 1 + 1 = 2 and sc 88.
-            int universe = settings.universes.Universe(startChannel) + 1;       // merged string uses an offset that starts at 1
+            // Universe() yields the u value of the input holding the channel. Example: with
+            // 512-channel inputs 1 and 2, startChannel 600 gives universe 2 and sc 88.
+            int universe = settings.universes.Universe(startChannel);
             int sc = settings.universes.StartChannel(startChannel);
 
             if (GetAddressingMode() == AddressingMode.ABSOLUTE)
@@ -999,9 +1005,9 @@ namespace FalconMgr
                     return 2;
                 }
             }
-            // This check reads un[0] even when the list is empty, which throws. A reboot wait is
-            // only needed when the requested mode differs from the first input's stored type.
-            if (mode != settings.universes.un[0].t)
+            // A reboot wait is only needed when the requested mode differs from the first input's
+            // stored type; with no inputs no mode was posted.
+            if (settings.universes.un.Count > 0 && mode != settings.universes.un[0].t)
             {
                 AnsiConsole.MarkupLine("[yellow]   Controller is rebooting (20 secs).[/]");
                 Thread.Sleep(20000);
