@@ -721,13 +721,12 @@ namespace FalconMgr
         
         private static bool IsSRFL3(String file)
         {
-            BinaryReader br = new BinaryReader(File.OpenRead(file));
+            using BinaryReader br = new BinaryReader(File.OpenRead(file));
             byte[] header = br.ReadBytes(4);
 
             // Smart-receiver firmware is told apart by the "FALC" magic followed by a
             // little-endian 32-bit value read from offset 4. A file shorter than 8 bytes throws
-            // here, and so does one shorter than 4, from the header index. The reader is never
-            // disposed, so the file handle stays open until finalization.
+            // here, and so does one shorter than 4, from the header index.
             return header[0] == 'F' && header[1] == 'A' && header[2] == 'L' && header[3] == 'C' && br.ReadUInt32() == 0xfc;
         }
 
@@ -741,6 +740,7 @@ namespace FalconMgr
             if (!c.Augment(trace))
             {
                 AnsiConsole.MarkupLine("[red]    Skipping controller " + ip + ".[/]");
+                SetSyncResult(2);
                 return 2;
             }
 
@@ -776,7 +776,7 @@ namespace FalconMgr
                     {
                         client.Timeout = TimeSpan.FromSeconds(120);
 
-                        MultipartFormDataContent form = new MultipartFormDataContent("----MyBoundary123");
+                        using MultipartFormDataContent form = new MultipartFormDataContent("----MyBoundary123");
                         // Remove the quotes around the boundary parameter.
                         NameValueHeaderValue h = form.Headers.ContentType.Parameters.First(o => o.Name == "boundary");
                         // The boundary must appear unquoted in the Content-Type header, while the
@@ -899,9 +899,7 @@ namespace FalconMgr
                 res = 1;
             }
 
-            // Every exit path after the Augment check feeds the shared result, but the early
-            // return on a failed Augment does not, so that failure is invisible to the threaded
-            // caller.
+            // Every exit path feeds the shared result, which the threaded caller reports.
             SetSyncResult(res);
             return res;
         }
@@ -1123,7 +1121,7 @@ namespace FalconMgr
                 }
                 catch (Exception ex)
                 {
-                    AnsiConsole.MarkupLine("[red]    " + ex.Message + "[/]");
+                    AnsiConsole.MarkupLine("[red]    " + ex.Message.EscapeMarkup() + "[/]");
                     return 2;
                 }
 
@@ -1243,7 +1241,7 @@ namespace FalconMgr
 
             // Bind to this interface with an OS-chosen port so the broadcast leaves through it and
             // replies return to this socket.
-            UdpClient client = new UdpClient(new IPEndPoint(ip, 0));
+            using UdpClient client = new UdpClient(new IPEndPoint(ip, 0));
             IPEndPoint localEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 30005);
             // Only the first 8 bytes are sent; bytes 6 and 7 are left zero.
             int txSent = client.Send(toSend, 8, localEndpoint);
@@ -1338,7 +1336,7 @@ namespace FalconMgr
             // Bind to this interface's address on port 32320 so that replies sent to that port on
             // this interface arrive on this socket. Two discovery runs on the same machine will
             // conflict over the bind.
-            UdpClient client = new UdpClient(new IPEndPoint(ip, 32320)); //bind to the receiving ip and port
+            using UdpClient client = new UdpClient(new IPEndPoint(ip, 32320)); //bind to the receiving ip and port
             client.JoinMulticastGroup(System.Net.IPAddress.Parse("239.70.80.80"));
             IPEndPoint localEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 32320);
             // Only the first 207 bytes of the 512-byte buffer are sent. Bytes not set above stay

@@ -186,7 +186,7 @@ namespace FalconMgr
                         startNulls = child.Attributes["nullNodes"] == null ? 0 : int.Parse(child.Attributes["nullNodes"].Value);
                         endNulls = child.Attributes["endNullNodes"] == null ? 0 : int.Parse(child.Attributes["endNullNodes"].Value);
                         brightness = child.Attributes["brightness"] == null ? (controller==null? 100: controller.defaultBrightness): int.Parse(child.Attributes["brightness"].Value);
-                        gamma = child.Attributes["gamma"] == null ? 1.0f : float.Parse(child.Attributes["gamma"].Value);
+                        gamma = child.Attributes["gamma"] == null ? 1.0f : float.Parse(child.Attributes["gamma"].Value, System.Globalization.CultureInfo.InvariantCulture);
                         reverse = child.Attributes["reverse"] != null && child.Attributes["reverse"].Value == "1";
                         zigZag = child.Attributes["zigZag"] == null ? 0 : int.Parse(child.Attributes["zigZag"].Value);
                         group = child.Attributes["groupCount"] == null ? 1 : int.Parse(child.Attributes["groupCount"].Value);
