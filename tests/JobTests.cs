@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using FalconMgr;
@@ -19,7 +20,7 @@ public class JobTests : IDisposable
         "<vs y='Gate' p='1' u='1' us='300' s='300' c='50' g='1' t='0' d='1' o='0' n='0' z='0' b='0' bl='0' ga='0' sr='2' si='0' e='1' />" +
         "</strings><serialoutputs><so t='0' b='4' sb='1' u='1' us='0' s='399' m='1' g='0' i='12' e='1' /></serialoutputs></settings>";
 
-    const string V4File = "{\"C\":{\"A\":1,\"B\":0,\"O\":0,\"N\":\"Tree\",\"CP\":\"Xmas\"}," +
+    const string V4File = "{\"C\":{\"A\":1,\"B\":0,\"O\":0,\"N\":\"Tree\",\"CP\":\"Xmas\",\"sm\":1}," +
         "\"I\":[{\"A\":[{\"p\":\"e\",\"u\":5,\"c\":510,\"uc\":3}]}]," +
         "\"SC\":[{\"A\":[{\"PL\":\"Xmas\",\"ST\":\"17:00:00\",\"ET\":\"23:00:00\",\"SD\":\"2026-12-01\",\"ED\":\"2026-12-31\",\"P\":5,\"WD\":127,\"R\":1,\"index\":0}]}]," +
         "\"S\":[{\"A\":[{\"p\":0,\"s\":0,\"r\":1,\"v\":1,\"u\":5,\"sc\":0,\"n\":80,\"z\":0,\"ns\":0,\"ne\":0,\"g\":10,\"o\":0,\"b\":100,\"gp\":1,\"nm\":\"Bush\",\"bl\":0,\"l\":14}," +
@@ -81,20 +82,23 @@ public class JobTests : IDisposable
         string Model(string name, string controllerName, int start, int nodes, string connection) =>
             $"<model name=\"{name}\" DisplayAs=\"Single Line\" StringType=\"RGB Nodes\" StartChannel=\"!{controllerName}:{start}\" parm1=\"1\" parm2=\"{nodes}\" parm3=\"1\" Controller=\"{controllerName}\"><ControllerConnection {connection}/></model>";
         File.WriteAllText(Path.Combine(show, "xlights_rgbeffects.xml"), "<xrgb><models>" +
-            Model("Arch", "Garage", 1, 50, "Port=\"1\" Protocol=\"ws2811\"") +
+            Model("Kid's Arch", "Garage", 1, 50, "Port=\"1\" Protocol=\"ws2811\"") +
             Model("Eave", "Garage", 151, 100, "Port=\"2\" Protocol=\"ws2811\" SmartRemote=\"1\"") +
             Model("Flood", "Garage", 600, 3, "Port=\"1\" Protocol=\"dmx\"") +
             Model("Eave", "Roof", 1, 100, "Port=\"2\" Protocol=\"ws2811\" SmartRemote=\"1\"") +
-            Model("Ridge", "Roof", 301, 20, "Port=\"3\" Protocol=\"ws2811\" reverse=\"1\"") +
+            Model("Ridge", "Roof", 301, 20, "Port=\"3\" Protocol=\"ws2811\" reverse=\"1\" gamma=\"2.2\"") +
             "</models></xrgb>");
 
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma decimal separator
         var (rc, _, _) = Run("-c", "generate", "-x", show, "-f", dir, "-ct", Path.Combine(dir, "controllers.json"));
+        CultureInfo.CurrentCulture = culture;
 
         Assert.Equal(0, rc);
         XElement v3 = XDocument.Load(Path.Combine(dir, "127.0.0.2_settings.xml")).Root!;
         Assert.Equal(new[] { "1", "2" }, v3.Element("universes")!.Elements("un").Select(u => (string)u.Attribute("u")!));
         XElement[] strings = v3.Element("strings")!.Elements("vs").ToArray();
-        Assert.Equal(("Arch", "0", "50", "0"), ((string)strings[0].Attribute("y")!, (string)strings[0].Attribute("p")!, (string)strings[0].Attribute("c")!, (string)strings[0].Attribute("sr")!));
+        Assert.Equal(("Kid's Arch", "0", "50", "0", "1"), ((string)strings[0].Attribute("y")!, (string)strings[0].Attribute("p")!, (string)strings[0].Attribute("c")!, (string)strings[0].Attribute("sr")!, (string)strings[0].Attribute("u")!));
         Assert.Equal(("Eave", "1", "100", "1"), ((string)strings[1].Attribute("y")!, (string)strings[1].Attribute("p")!, (string)strings[1].Attribute("c")!, (string)strings[1].Attribute("sr")!));
         // Channel 600 is the 90th of universe 2; serial port 1 is the second output.
         XElement serial = v3.Element("serialoutputs")!.Elements("so").ElementAt(1);
@@ -104,9 +108,9 @@ public class JobTests : IDisposable
         Assert.Equal(10, (int)v4["I"]![0]!["A"]![0]!["u"]!);
         JsonNode eave = v4["S"]![0]!["A"]![1]!, ridge = v4["S"]![0]!["A"]![2]!;
         Assert.Equal(("Eave", 1, 0), ((string)eave["nm"]!, (int)eave["r"]!, (int)eave["v"]!));
-        Assert.Equal(("Ridge", 0, 1), ((string)ridge["nm"]!, (int)ridge["r"]!, (int)ridge["v"]!));
+        Assert.Equal(("Ridge", 0, 1, 22), ((string)ridge["nm"]!, (int)ridge["r"]!, (int)ridge["v"]!, (int)ridge["g"]!));
 
-        Assert.Equal("{\"controllers\":[{\"ip\":\"127.0.0.2\",\"generation\":3,\"ports\":16,\"fpp\":\"\"},{\"ip\":\"127.0.0.3\",\"generation\":4,\"ports\":16,\"fpp\":\"\"}]}",
+        Assert.Equal("{\"controllers\":[{\"ip\":\"127.0.0.2\",\"generation\":3,\"ports\":16,\"fpp\":\"\"},{\"ip\":\"127.0.0.3\",\"generation\":4,\"ports\":16,\"fpp\":\"\"}],\"fpp\":\"\"}",
             File.ReadAllText(Path.Combine(dir, "controllers.json")));
     }
 
@@ -132,7 +136,9 @@ public class JobTests : IDisposable
         Assert.Equal(0, rc);
         Assert.Equal(new[] { "Tree", "Star" }, XDocument.Load(Path.Combine(dir, "127.0.0.2_settings.xml")).Descendants("vs").Select(vs => (string)vs.Attribute("y")!));
 
-        var (rc4, _, requests) = Run("-c", "download", "-f", dir, "-ip", "127.0.0.3", "-fpp", "127.0.0.5");
+        // The file-wide relay serves a controller that names none.
+        string controllers = Write("relayed.json", "{\"fpp\":\"127.0.0.5\",\"controllers\":[{\"ip\":\"127.0.0.3\",\"generation\":4,\"ports\":16,\"fpp\":\"\"}]}");
+        var (rc4, _, requests) = Run("-c", "download", "-f", dir, "-ct", controllers);
 
         Assert.Equal(0, rc4);
         string[] queries = requests.Split('\n').Where(l => l.StartsWith("POST")).ToArray();
@@ -179,7 +185,14 @@ public class JobTests : IDisposable
         Assert.Equal(0, rc3);
         Assert.Contains("Uploading to V3 127.0.0.7.", output3);
         Assert.Contains("&c0=80&d0=1&", requests3);
-        Assert.Contains("&y0=Bush&w0=1&x0=0", requests3);
+        Assert.Contains("&u0=5&y0=Bush&w0=1&x0=0", requests3);
+        Assert.Contains("SerialOutputs.htm a=0&btnSave=Save&t0=2&b0=0&", requests3);
+
+        // A file with no input or string groups converts to none.
+        var (rcEmpty, outputEmpty, _) = Run("-c", "upload", "-ip", "127.0.0.7", "-s", Write("empty.json", "{\"C\":{\"A\":1},\"I\":[],\"SC\":[],\"S\":[],\"P\":[]}"));
+
+        Assert.Equal(0, rcEmpty);
+        Assert.Contains("Sending http://127.0.0.7/StringPorts.htm ... ok.", outputEmpty);
     }
 
     [Fact]
@@ -209,6 +222,11 @@ public class JobTests : IDisposable
         Assert.Equal(0, rc);
         Assert.Contains("POST http://127.0.0.3/upload.cgi file show.fseq 1000 bytes", requests);
         Assert.Contains("POST http://127.0.0.4/upload.cgi file show.fseq 1000 bytes", requests);
+
+        // A controller that does not answer fails the whole send.
+        var (rcOffline, _, _) = Run("-c", "sendfile", "-s", file, "-ct", Write("offline.json", "{\"controllers\":[{\"ip\":\"127.0.0.3\",\"generation\":4,\"ports\":16,\"fpp\":\"\"},{\"ip\":\"127.0.0.9\",\"generation\":4,\"ports\":16,\"fpp\":\"\"}]}"));
+
+        Assert.Equal(2, rcOffline);
 
         string firmware = Path.Combine(dir, "sr.fl3");
         File.WriteAllBytes(firmware, new byte[] { (byte)'F', (byte)'A', (byte)'L', (byte)'C', 0xfc, 0, 0, 0, 1, 2 });
