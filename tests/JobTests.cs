@@ -85,6 +85,8 @@ public class JobTests : IDisposable
             Model("Kid's Arch", "Garage", 1, 50, "Port=\"1\" Protocol=\"ws2811\"") +
             Model("Eave", "Garage", 151, 100, "Port=\"2\" Protocol=\"ws2811\" SmartRemote=\"1\"") +
             Model("Flood", "Garage", 600, 3, "Port=\"1\" Protocol=\"dmx\"") +
+            // 10 nodes over 3 strings on ports 4 to 6: 3, 3 and 4.
+            $"<model name=\"Star\" DisplayAs=\"Custom\" StringType=\"RGB Nodes\" StartChannel=\"!Garage:700\" parm1=\"1\" parm2=\"1\" parm3=\"1\" CustomStrings=\"3\" CustomModel=\"1;2;3;4;5|6;7;8;9;10\" Controller=\"Garage\"><ControllerConnection Port=\"4\" Protocol=\"ws2811\"/></model>" +
             Model("Eave", "Roof", 1, 100, "Port=\"2\" Protocol=\"ws2811\" SmartRemote=\"1\"") +
             Model("Ridge", "Roof", 301, 20, "Port=\"3\" Protocol=\"ws2811\" reverse=\"1\" gamma=\"2.2\"") +
             "</models></xrgb>");
@@ -100,6 +102,7 @@ public class JobTests : IDisposable
         XElement[] strings = v3.Element("strings")!.Elements("vs").ToArray();
         Assert.Equal(("Kid's Arch", "0", "50", "0", "1"), ((string)strings[0].Attribute("y")!, (string)strings[0].Attribute("p")!, (string)strings[0].Attribute("c")!, (string)strings[0].Attribute("sr")!, (string)strings[0].Attribute("u")!));
         Assert.Equal(("Eave", "1", "100", "1"), ((string)strings[1].Attribute("y")!, (string)strings[1].Attribute("p")!, (string)strings[1].Attribute("c")!, (string)strings[1].Attribute("sr")!));
+        Assert.Equal(new[] { "699", "708", "717" }, strings.Where(vs => ((string)vs.Attribute("y")!).StartsWith("Star")).Select(vs => (string)vs.Attribute("s")!));
         // Channel 600 is the 90th of universe 2; serial port 1 is the second output.
         XElement serial = v3.Element("serialoutputs")!.Elements("so").ElementAt(1);
         Assert.Equal(("2", "89"), ((string)serial.Attribute("u")!, (string)serial.Attribute("s")!));

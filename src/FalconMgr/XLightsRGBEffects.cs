@@ -31,6 +31,8 @@ namespace FalconMgr
             public int customStrings = 0;
             public List<int> stringStartNodes = new List<int>();
             public int nodeCount = 0;
+            // The whole model's nodes; GetPortModels narrows a copy's nodeCount to one string.
+            int modelNodeCount = 0;
             public string chain = "";
             public int group = 1;
             public int smartRemote = 0;
@@ -75,7 +77,7 @@ namespace FalconMgr
                 port = m.port;
                 channelOffset = m.channelOffset; customStrings = m.customStrings;
                 stringStartNodes = m.stringStartNodes;
-                nodeCount = m.nodeCount;
+                nodeCount = m.nodeCount; modelNodeCount = m.modelNodeCount;
                 chain = m.chain;
                 smartRemote = m.smartRemote;
                 startNulls = m.startNulls; endNulls = m.endNulls;
@@ -211,6 +213,7 @@ namespace FalconMgr
                     // (400+2)/3 = 134.
                     nodeCount = (nodeCount * 4 + 2 ) / 3; 
                 }
+                modelNodeCount = nodeCount;
             }
 
             /// <summary>
@@ -311,11 +314,12 @@ namespace FalconMgr
                         {
                             if( noCustomStringDiv)
                             {
-                                return nodeCount;
+                                return modelNodeCount / customStrings;
                             }
 
-                            // With noCustomStringDiv set, each string counts as the whole model,
-                            // which GetStartChannel uses when adding up earlier strings.
+                            // With noCustomStringDiv set, a string other than the last is split
+                            // from the whole model, even on a narrowed copy, which GetStartChannel
+                            // uses when adding up earlier strings.
                             int n = nodeCount / customStrings;
                             if (s == customStrings-1)
                             {
