@@ -827,11 +827,11 @@ namespace FalconMgr
             // Virtual strings
             settings.strings.Sort();
             converted.ClearStrings();
-            foreach(VirtualString string1 in settings.strings.vs)
+            foreach(VirtualString virtualString in settings.strings.vs)
             {
-                converted.AddString(string1.p, string1.sr, string1.si, string1.GetProtocol(), string1.y, string1.c, string1.s, string1.g,
-                    string1.z, string1.GetGamma(), string1.GetBrightness(), string1.d == 1, string1.bl == 1, string1.GetColourOrder(),
-                    string1.n, 0, 1);
+                converted.AddString(virtualString.p, virtualString.sr, virtualString.si, virtualString.GetProtocol(), virtualString.y, virtualString.c, virtualString.s, virtualString.g,
+                    virtualString.z, virtualString.GetGamma(), virtualString.GetBrightness(), virtualString.d == 1, virtualString.bl == 1, virtualString.GetColourOrder(),
+                    virtualString.n, 0, 1);
             }
             return converted;
         }

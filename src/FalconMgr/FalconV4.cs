@@ -193,7 +193,7 @@ namespace FalconMgr
         static public string CallAPI(bool trace, string ip, string T, string M, string P = "{}", int btch = 0, int E = 0, int I = 0, string fpp = "")
         {
             JsonNode? f = null;
-            int btch1 = btch;
+            int batch = btch;
             using var httpClient = new HttpClient();
             // Batched replies loop here. The batch number starts at `btch` and goes up by one per
             // round. The `P.A` items of each later reply are appended to the first reply, and the
@@ -201,13 +201,13 @@ namespace FalconMgr
             // first reply when `T` is "S". An empty reply or an `R` other than 200 throws.
             while (true)
             {
-                string jsonstring = "{\"T\":\"" + T + "\",\"M\":\"" + M + "\",\"B\":" + btch1.ToString() + ",\"E\":" + E.ToString() + ",\"I\":" + I.ToString() + ",\"P\":" + P + "}";
+                string jsonstring = "{\"T\":\"" + T + "\",\"M\":\"" + M + "\",\"B\":" + batch.ToString() + ",\"E\":" + E.ToString() + ",\"I\":" + I.ToString() + ",\"P\":" + P + "}";
                 if (trace)
                 {
                     Console.WriteLine("        " + jsonstring);
                 }
-                var jsonfinalresult = new StringContent(jsonstring);
-                jsonfinalresult.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                var requestContent = new StringContent(jsonstring);
+                requestContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
 
                 // Each request is delayed by 100 ms, so a large batched upload takes at least that
                 // long per batch.
@@ -217,11 +217,11 @@ namespace FalconMgr
                 {
                     // `.Result` blocks on the async call. Network errors surface as an
                     // `AggregateException`, which callers catch as `Exception`.
-                    response = httpClient.PostAsync("http://" + ip + "/api", jsonfinalresult).Result;
+                    response = httpClient.PostAsync("http://" + ip + "/api", requestContent).Result;
                 }
                 else
                 {
-                    response = httpClient.PostAsync("http://" + fpp + "/proxy/" + ip + "/api", jsonfinalresult).Result;
+                    response = httpClient.PostAsync("http://" + fpp + "/proxy/" + ip + "/api", requestContent).Result;
                 }
                 var jsonresult = response.Content.ReadAsStringAsync().Result;
                 if (jsonresult != null && jsonresult != "")
@@ -281,7 +281,7 @@ namespace FalconMgr
                 {
                     throw new ApplicationException("V4 request to " + ip + " returned nothing.");
                 }
-                btch1++;
+                batch++;
             }
         }
 

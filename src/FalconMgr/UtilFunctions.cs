@@ -594,7 +594,7 @@ namespace FalconMgr
                 }
                 foreach (xLightsNetworks.Controller.Port p in c.serialPorts)
                 {
-                    f.AddSerial(p.port, p.startChannel, p.serialProcol);
+                    f.AddSerial(p.port, p.startChannel, p.serialProtocol);
                 }
 
                 f.Save(directory + "\\" + c.ip + "_settings.xml");
@@ -650,7 +650,7 @@ namespace FalconMgr
                 }
                 foreach (xLightsNetworks.Controller.Port p in c.serialPorts)
                 {
-                    f.AddSerial(p.port, p.startChannel, p.serialProcol);
+                    f.AddSerial(p.port, p.startChannel, p.serialProtocol);
                 }
 
                 f.Save(directory + "\\" + c.ip + "_settings.json");
@@ -1189,18 +1189,18 @@ namespace FalconMgr
         /// </summary>
         static String ExtractString(byte[] bytes, int pos)
         {
-            String String = "";
+            String text = "";
             while (pos < bytes.Length)
             {
                 if (bytes[pos] == 0)
                 {
-                    return String;
+                    return text;
                 }
-                String += ((char)bytes[pos]).ToString();
+                text += ((char)bytes[pos]).ToString();
                 pos++;
             }
 
-            return String;
+            return text;
         }
 
         /// <summary>
@@ -1242,9 +1242,9 @@ namespace FalconMgr
             // Bind to this interface with an OS-chosen port so the broadcast leaves through it and
             // replies return to this socket.
             using UdpClient client = new UdpClient(new IPEndPoint(ip, 0));
-            IPEndPoint localEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 30005);
+            IPEndPoint broadcastEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 30005);
             // Only the first 8 bytes are sent; bytes 6 and 7 are left zero.
-            int txSent = client.Send(toSend, 8, localEndpoint);
+            int txSent = client.Send(toSend, 8, broadcastEndpoint);
 
             DateTime start = DateTime.Now;
 
@@ -1338,10 +1338,10 @@ namespace FalconMgr
             // conflict over the bind.
             using UdpClient client = new UdpClient(new IPEndPoint(ip, 32320)); //bind to the receiving ip and port
             client.JoinMulticastGroup(System.Net.IPAddress.Parse("239.70.80.80"));
-            IPEndPoint localEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 32320);
+            IPEndPoint broadcastEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 32320);
             // Only the first 207 bytes of the 512-byte buffer are sent. Bytes not set above stay
             // zero.
-            int txSent = client.Send(toSend, 207, localEndpoint); //forward to this IPEndPoint
+            int txSent = client.Send(toSend, 207, broadcastEndpoint); //forward to this IPEndPoint
 
             DateTime start = DateTime.Now;
 

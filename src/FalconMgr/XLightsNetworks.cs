@@ -422,7 +422,7 @@ namespace FalconMgr
                 public int group = 1;
                 public string name = "";
                 public PixelProtocol protocol = PixelProtocol.WS2811;
-                public SerialProtocol serialProcol = SerialProtocol.INVALID; 
+                public SerialProtocol serialProtocol = SerialProtocol.INVALID; 
                 public int modelCount = 0;
                 /// <summary>
                 /// str is the virtual string index within its port and smart remote, not the
@@ -445,14 +445,14 @@ namespace FalconMgr
                     this.group = group; 
                     this.name = name; 
                     this.protocol = protocol;
-                    this.serialProcol = SerialProtocol.INVALID;
+                    this.serialProtocol = SerialProtocol.INVALID;
                     this.modelCount = modelCount;
                 }
                 public Port(int port, int startChannel, SerialProtocol protocol)
                 {
                     this.port = port;
                     this.startChannel = startChannel;
-                    this.serialProcol = protocol;
+                    this.serialProtocol = protocol;
                     this.protocol = PixelProtocol.INVALID;
                 }
 
@@ -490,21 +490,21 @@ namespace FalconMgr
 
             int channels = 0;
 
-            foreach (XmlNode i in doc.ChildNodes)
+            foreach (XmlNode root in doc.ChildNodes)
             {
-                if (i.Name == "Networks")
+                if (root.Name == "Networks")
                 {
-                    foreach (XmlNode c1 in i.ChildNodes)
+                    foreach (XmlNode node in root.ChildNodes)
                     {
-                        if( c1.Name == "Controller")
+                        if( node.Name == "Controller")
                         {
-                            Controller c2 = new Controller(c1);
+                            Controller controller = new Controller(node);
                             // Each controller's first channel is the running total of the channels
                             // of the controllers before it, in file order. For example controllers
                             // of 1020 and 2040 channels start at 0 and 1020.
-                            c2.firstChannel = channels;
-                            controllers.Add(c2);
-                            channels += c2.Channels();
+                            controller.firstChannel = channels;
+                            controllers.Add(controller);
+                            channels += controller.Channels();
                         }
                     }
                 }

@@ -483,19 +483,19 @@ namespace FalconMgr
             XmlDocument doc = new XmlDocument();
             try { doc.Load(file); } catch (Exception) { AnsiConsole.MarkupLine($"[red]Error loading {file}.[/]"); }
 
-            foreach (XmlNode i in doc.ChildNodes)
+            foreach (XmlNode root in doc.ChildNodes)
             {
-                if (i.Name == "xrgb")
+                if (root.Name == "xrgb")
                 {
-                    foreach (XmlNode ss in i.ChildNodes)
+                    foreach (XmlNode section in root.ChildNodes)
                     {
-                        if (ss.Name == "models")
+                        if (section.Name == "models")
                         {
-                            foreach (XmlNode m in ss.ChildNodes)
+                            foreach (XmlNode node in section.ChildNodes)
                             {
-                                if (m.Name == "model")
+                                if (node.Name == "model")
                                 {
-                                    models.Add(new Model(m, networks));
+                                    models.Add(new Model(node, networks));
                                 }
                             }
                         }
