@@ -853,7 +853,6 @@ namespace FalconMgr
             using (HttpClient client = new HttpClient())
             {
                 var content = new FormUrlEncodedContent(data);
-                var response = true;
 
                 HttpResponseMessage message;
                 string url = "";
@@ -882,9 +881,7 @@ namespace FalconMgr
                     AnsiConsole.MarkupLine("[red] ... failed. " + (e.InnerException ?? e).Message.EscapeMarkup() + "[/]");
                     return false;
                 }
-                response = message.IsSuccessStatusCode;
-
-                if (response == true)
+                if (message.IsSuccessStatusCode)
                 {
                     AnsiConsole.MarkupLine("[blue] ... ok.[/]");
                     return true;

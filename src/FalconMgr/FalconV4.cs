@@ -1094,7 +1094,7 @@ json += "\"HS\":\"" + settings["P"]["HS"].AsValue().GetValue<string>() + "\",\"W
                 /// </summary>
                 public float GetGamma()
                 {
-                    return (float)g / 10.0f;
+                    return g / 10.0f;
                 }
                 public PixelStringItem(int port, int smartReceiver, int stringIndex, PixelProtocol protocol, string name, int nodes, int universe, int startChannel, int group, int zigZag, float gamma, int brightness, bool reverse, bool blank, ColourOrder colourOrder, int startNulls, int endNulls)
                 {

@@ -516,10 +516,10 @@ namespace FalconMgr
             }
             if (res == 0 && controllersJSON != "")
             {
-                String bt = string.Empty;
+                String text = string.Empty;
                 try
                 {
-                    bt = System.Text.Json.JsonSerializer.Serialize(cs);
+                    text = System.Text.Json.JsonSerializer.Serialize(cs);
                 }
                 catch (Exception e)
                 {
@@ -532,8 +532,8 @@ namespace FalconMgr
                     try
                     {
                         AnsiConsole.MarkupLine("[blue]Writing file " + controllersJSON + ". Current directory " + Environment.CurrentDirectory + "[/]");
-                        File.WriteAllText(controllersJSON, @bt);
-                        AnsiConsole.Markup("[blue]" + @bt.EscapeMarkup() + "[/]");
+                        File.WriteAllText(controllersJSON, text);
+                        AnsiConsole.Markup("[blue]" + text.EscapeMarkup() + "[/]");
                     }
                     catch (Exception e)
                     {
@@ -1235,16 +1235,16 @@ namespace FalconMgr
             toSend[1] = (byte)'C';
             toSend[2] = (byte)'P';
             toSend[3] = (byte)'P';
-            toSend[4] = (byte)0;
+            toSend[4] = 0;
 
-            toSend[5] = (byte)0;
+            toSend[5] = 0;
 
             // Bind to this interface with an OS-chosen port so the broadcast leaves through it and
             // replies return to this socket.
             using UdpClient client = new UdpClient(new IPEndPoint(ip, 0));
             IPEndPoint broadcastEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 30005);
             // Only the first 8 bytes are sent; bytes 6 and 7 are left zero.
-            int txSent = client.Send(toSend, 8, broadcastEndpoint);
+            client.Send(toSend, 8, broadcastEndpoint);
 
             DateTime start = DateTime.Now;
 
@@ -1268,7 +1268,7 @@ namespace FalconMgr
                     if (receivedData != null && receivedData.Length > 10 && 
                         receivedData[0] == (byte)'Z' && receivedData[1] == (byte)'C' &&
                         receivedData[2] == (byte)'P' && receivedData[3] == (byte)'P' &&
-                        receivedData[4] == (byte)1 && ExtractU16(receivedData, 8) == (byte)0)
+                        receivedData[4] == 1 && ExtractU16(receivedData, 8) == 0)
                     {
 
                         UInt16 CT = ExtractU16(receivedData, 10);
@@ -1315,17 +1315,17 @@ namespace FalconMgr
             int cmdLen = 1;
             int cmd = 0;
 
-            toSend[8] = (byte)0x1;
-            toSend[9] = (byte)(0xc0);
+            toSend[8] = 0x1;
+            toSend[9] = 0xc0;
             toSend[10] = (byte)((cmdLen >> 8) & 0xFF);
             toSend[11] = (byte)(cmdLen & 0xFF);
             toSend[12] = (byte)((cmd >> 8) & 0xFF);
             toSend[13] = (byte)(cmd & 0xFF);
-            toSend[14] = (byte)0x00;
-            toSend[15] = (byte)0x00;
-            toSend[16] = (byte)0x00;
-            toSend[17] = (byte)0x00;
-            toSend[18] = (byte)0x00;
+            toSend[14] = 0x00;
+            toSend[15] = 0x00;
+            toSend[16] = 0x00;
+            toSend[17] = 0x00;
+            toSend[18] = 0x00;
 
 
             toSend[84] = (byte)'F';
@@ -1341,7 +1341,7 @@ namespace FalconMgr
             IPEndPoint broadcastEndpoint = new IPEndPoint(System.Net.IPAddress.Parse("255.255.255.255"), 32320);
             // Only the first 207 bytes of the 512-byte buffer are sent. Bytes not set above stay
             // zero.
-            int txSent = client.Send(toSend, 207, broadcastEndpoint); //forward to this IPEndPoint
+            client.Send(toSend, 207, broadcastEndpoint); //forward to this IPEndPoint
 
             DateTime start = DateTime.Now;
 
@@ -1362,7 +1362,7 @@ namespace FalconMgr
                         && receivedData[1] == (byte)'P'
                         && receivedData[2] == (byte)'P'
                         && receivedData[3] == (byte)'D'
-                        && receivedData[4] == (byte)4)
+                        && receivedData[4] == 4)
                     {
                         String IP = receivedData[15].ToString() + "." + receivedData[16].ToString() + "." + receivedData[17].ToString() + "." + receivedData[18].ToString();
 
@@ -1462,8 +1462,8 @@ namespace FalconMgr
             try
             {
                 AnsiConsole.MarkupLine("[blue]Writing file " + controllers + ". Current directory " + Environment.CurrentDirectory + "[/]");
-                File.WriteAllText(controllers, @text);
-                AnsiConsole.Markup("[blue]" + @text.EscapeMarkup() + "[/]");
+                File.WriteAllText(controllers, text);
+                AnsiConsole.Markup("[blue]" + text.EscapeMarkup() + "[/]");
             }
             catch (Exception e)
             {

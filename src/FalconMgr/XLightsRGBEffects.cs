@@ -1,7 +1,6 @@
 using Spectre.Console;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlTypes;
 using System.Linq;
 using System.Xml;
 
@@ -104,10 +103,9 @@ namespace FalconMgr
                 style = node.Attributes["Style"] == null ? "" : node.Attributes["Style"].Value;
                 customStrings = node.Attributes["CustomStrings"] == null ? 0 : int.Parse(node.Attributes["CustomStrings"].Value);
                 int bpn = 3;
-                String ct = node.Attributes["StringType"].Value;
                 // Colour orders with a white channel use 4 channels per node.
-                if (ct.StartsWith("RGBW") || ct.StartsWith("RBGW") || ct.StartsWith("GRBW") || ct.StartsWith("GBRW") || ct.StartsWith("BRGW") || ct.StartsWith("BGRW") ||
-                        ct.StartsWith("WRGB") || ct.StartsWith("WRBG") || ct.StartsWith("WGRB") || ct.StartsWith("WGBR") || ct.StartsWith("WBRG") || ct.StartsWith("WBGR"))
+                if (stringType.StartsWith("RGBW") || stringType.StartsWith("RBGW") || stringType.StartsWith("GRBW") || stringType.StartsWith("GBRW") || stringType.StartsWith("BRGW") || stringType.StartsWith("BGRW") ||
+                        stringType.StartsWith("WRGB") || stringType.StartsWith("WRBG") || stringType.StartsWith("WGRB") || stringType.StartsWith("WGBR") || stringType.StartsWith("WBRG") || stringType.StartsWith("WBGR"))
                 {
                     bpn = 4;
                 }
@@ -312,14 +310,14 @@ namespace FalconMgr
                     {
                         if (stringStartNodes.Count == 0)
                         {
+                            // With noCustomStringDiv set, a string other than the last is split
+                            // from the whole model, even on a narrowed copy, which GetStartChannel
+                            // uses when adding up earlier strings.
                             if( noCustomStringDiv)
                             {
                                 return modelNodeCount / customStrings;
                             }
 
-                            // With noCustomStringDiv set, a string other than the last is split
-                            // from the whole model, even on a narrowed copy, which GetStartChannel
-                            // uses when adding up earlier strings.
                             int n = nodeCount / customStrings;
                             if (s == customStrings-1)
                             {
