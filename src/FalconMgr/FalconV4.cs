@@ -190,13 +190,12 @@ namespace FalconMgr
         /// method. `P` must already be valid JSON, because it is spliced in raw. The other string
         /// values are also concatenated without escaping, so quotes in them break the request.
         /// </summary>
-        static public string CallAPI(bool trace, string ip, string T, string M, string P = "{}", int btch = 0, int E = 0, int I = 0, string fpp = "")
+        static public string CallAPI(bool trace, string ip, string T, string M, string P = "{}", int batch = 0, int E = 0, int I = 0, string fpp = "")
         {
             JsonNode? f = null;
-            int batch = btch;
             using var httpClient = new HttpClient();
-            // Batched replies loop here. The batch number starts at `btch` and goes up by one per
-            // round. The `P.A` items of each later reply are appended to the first reply, and the
+            // Batched replies loop here. The batch number starts at the given `batch` and goes up
+            // by one per round. The `P.A` items of each later reply are appended to the first reply, and the
             // `F` field is replaced with the latest one. The loop ends when `F` is 1, or after the
             // first reply when `T` is "S". An empty reply or an `R` other than 200 throws.
             while (true)
@@ -485,7 +484,7 @@ namespace FalconMgr
             Spectre.Console.AnsiConsole.MarkupLine("[blue]   Setting schedules.[/]");
             if (config.SC.Count > 0)
             {
-                int btch = 0;
+                int batch = 0;
                 for (int i = 0; i < config.SC[0].A.Count; i += 2)
                 {
                     string json = "{\"A\":[";
@@ -500,14 +499,14 @@ namespace FalconMgr
                         // Each call passes its own batch number, and with `T`="S" `CallAPI`
                         // returns after one reply, so the batching happens here rather than in
                         // `CallAPI`.
-                        CallAPI(trace, ip, "S", "SC", json, btch, config.SC[0].A.Count / 2, i, fpp);
+                        CallAPI(trace, ip, "S", "SC", json, batch, config.SC[0].A.Count / 2, i, fpp);
                     }
                     catch (Exception ex)
                     {
                         Spectre.Console.AnsiConsole.MarkupLine("[red]    Failed to set schedules. " + ex.Message + "[/]");
                         return 2;
                     }
-                    btch++;
+                    batch++;
                 }
             }
             else
@@ -525,7 +524,7 @@ namespace FalconMgr
             Spectre.Console.AnsiConsole.MarkupLine("[blue]   Setting inputs.[/]");
             if (config.I.Count > 0)
             {
-                int btch = 0;
+                int batch = 0;
                 for (int i = 0; i < config.I[0].A.Count; i += 5)
                 {
                     string json = "{\"A\":[";
@@ -537,14 +536,14 @@ namespace FalconMgr
                     json += "]}";
                     try
                     {
-                        CallAPI(trace, ip, "S", "IN", json, btch, config.I[0].A.Count / 5, i, fpp);
+                        CallAPI(trace, ip, "S", "IN", json, batch, config.I[0].A.Count / 5, i, fpp);
                     }
                     catch (Exception ex)
                     {
                         Spectre.Console.AnsiConsole.MarkupLine("[red]    Failed to set inputs. " + ex.Message + "[/]");
                         return 2;
                     }
-                    btch++;
+                    batch++;
                 }
             }
             else
@@ -565,7 +564,7 @@ namespace FalconMgr
             Spectre.Console.AnsiConsole.MarkupLine("[blue]   Setting input pins.[/]");
             if (config.P.Count > 0)
             {
-                int btch = 0;
+                int batch = 0;
                 for (int i = 0; i < config.P[0].A.Count; i += 1)
                 {
                     string json = "{\"A\":[";
@@ -577,14 +576,14 @@ namespace FalconMgr
                     json += "]}";
                     try
                     {
-                        CallAPI(trace, ip, "S", "IP", json, btch, config.P[0].A.Count / 1, i, fpp);
+                        CallAPI(trace, ip, "S", "IP", json, batch, config.P[0].A.Count / 1, i, fpp);
                     }
                     catch (Exception ex)
                     {
                         Spectre.Console.AnsiConsole.MarkupLine("[red]    Failed to set input pins. " + ex.Message + "[/]");
                         return 2;
                     }
-                    btch++;
+                    batch++;
                 }
             }
             else
@@ -651,7 +650,7 @@ namespace FalconMgr
             Spectre.Console.AnsiConsole.MarkupLine("[blue]   Setting strings.[/]");
             if (config.S.Count > 0)
             {
-                int btch = 0;
+                int batch = 0;
                 for (int i = 0; i < config.S[0].A.Count; i ++)
                 {
                     string json = "{\"AD\":" + config.C.A.ToString() + ",\"B\":" + config.C.B.ToString() + ",\"ps\":" + config.C.ps.ToString() + ",\"A\":[";
@@ -666,14 +665,14 @@ namespace FalconMgr
                     json += "]}";
                     try
                     {
-                        CallAPI(trace, ip, "S", "SP", json, btch, config.S[0].A.Count / 1, i, fpp);
+                        CallAPI(trace, ip, "S", "SP", json, batch, config.S[0].A.Count / 1, i, fpp);
                     }
                     catch (Exception ex)
                     {
                         Spectre.Console.AnsiConsole.MarkupLine("[red]    Failed to set strings. " + ex.Message + "[/]");
                         return 2;
                     }
-                    btch++;
+                    batch++;
                 }
             }
             else
