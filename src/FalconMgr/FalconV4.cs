@@ -195,9 +195,10 @@ namespace FalconMgr
             JsonNode? f = null;
             using var httpClient = new HttpClient();
             // Batched replies loop here. The batch number starts at the given `batch` and goes up
-            // by one per round. The `P.A` items of each later reply are appended to the first reply, and the
-            // `F` field is replaced with the latest one. The loop ends when `F` is 1, or after the
-            // first reply when `T` is "S". An empty reply or an `R` other than 200 throws.
+            // by one per round. The `P.A` items of each later reply are appended to the first
+            // reply, and the `F` field is replaced with the latest one. The loop ends when `F` is
+            // 1, or after the first reply when `T` is "S". An empty reply or an `R` other than 200
+            // throws.
             while (true)
             {
                 string jsonstring = "{\"T\":\"" + T + "\",\"M\":\"" + M + "\",\"B\":" + batch.ToString() + ",\"E\":" + E.ToString() + ",\"I\":" + I.ToString() + ",\"P\":" + P + "}";
